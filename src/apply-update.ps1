@@ -28,7 +28,6 @@ Wait-Process -Id $RevitPid -ErrorAction SilentlyContinue
 
 $backedUp = $false
 try {
-    New-Item -ItemType Directory -Force -Path $Target | Out-Null
     if (Test-Path -LiteralPath $Backup) { Remove-Item -LiteralPath $Backup -Recurse -Force }
     Copy-Item -LiteralPath $Target -Destination $Backup -Recurse
     $backedUp = $true
